@@ -2352,7 +2352,7 @@ namespace Jp.Co.Sony.VersionupTool.ScenarioControl
             {
                 _log.debug("checkPackageInfo() start. step:<" + _step + ">");
                 bool resultflag = true;
-                if (packResult != VTPackageErrorType.None)
+                if (packResult != VTPackageErrorType.NoError)
                 {
                     resultflag = false;
                     switch (packResult)

@@ -1,0 +1,13 @@
+namespace Jp.Co.Sony.VersionupTool.PackageUtility
+{
+    /// <summary>
+    /// imepro ブロック内のモジュールID
+    /// </summary>
+    enum VTLensModuleIdType
+    {
+        /// <summary>
+        /// レンズファームウェア
+        /// </summary>
+        LensFirm = 1,
+    }
+}
