@@ -15,7 +15,8 @@ namespace Jp.Co.Sony.VersionupTool.Tests
 {
     /// <summary>
     /// Plays the window's part around VTScenarioIntegratedController: puts the package and the
-    /// driver inf where the program looks for them, reads the progress, answers the dialogs,
+    /// driver inf where the program looks for them (Application.StartupPath: under dotnet test,
+    /// the test host's folder), reads the progress, answers the dialogs,
     /// clicks the buttons, reports the camera's plugging and records the exit.
     /// </summary>
     internal sealed class ScenarioHost : IVTMainThreadInvoker, IDisposable
