@@ -130,7 +130,6 @@ namespace Jp.Co.Sony.VersionupTool.GUI
                 _lastEventArgs = progress;
                 applyProgress(progress);
             }
-            _updateMachineCountValue.Text = _controller.updateCount.ToString();
 
             if (!_isDialogShown)
             {
@@ -180,6 +179,7 @@ namespace Jp.Co.Sony.VersionupTool.GUI
                 {
                     case VTProgressType.step:
                         _messageText.Text = e.message;
+                        _updateMachineCountValue.Text = _controller.updateCount.ToString();
                         applyButtons(e);
                         if (e.nowStep != VTStepProgressType.NonStepUp)
                         {
