@@ -25,6 +25,7 @@ namespace VTCameraStub
         private string _mode;
         private bool _loggedIn;
         private MemoryStream _binary;
+        private int _binarySize;
         private int _drop;
 
         public VTCamera(string id = "cam1", string model = "PMW-EX1", string version = "1.10_0123",
@@ -238,6 +239,7 @@ namespace VTCameraStub
             {
                 write(stream, "Please transmit the binary packing file.\r\n");
                 _binary = new MemoryStream();
+                _binarySize = -1;
             }
             else if (_mode == SYSCON && line == "sysstatus")
             {
@@ -263,12 +265,17 @@ namespace VTCameraStub
         private void receiveBinary(NetworkStream stream, byte b)
         {
             _binary.WriteByte(b);
-            byte[] data = _binary.ToArray();
-            int size = VTPackageMaker.lensBinarySize(data);
-            if (size < 0 || data.Length < size)
+            if (_binarySize < 0)
+            {
+                // only the header is copied until the size is known
+                _binarySize = VTPackageMaker.lensBinarySize(_binary.ToArray());
+            }
+            if (_binarySize < 0 || _binary.Length < _binarySize)
             {
                 return;
             }
+            byte[] data = _binary.ToArray();
+            int size = _binarySize;
             _binary = null;
             _drop = (512 - size % 512) % 512;
             byte[] sum = MD5.Create().ComputeHash(data, 0, size - 16);
