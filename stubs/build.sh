@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
-# Builds the stand-ins: stubs/win32 (one shared library for the Windows DLLs) and
-# stubs/camera (the camera and the package maker), and writes stubs/mono.config, a copy of
-# Mono's global config that maps the Windows DLL names to the library.
+# Builds the stand-ins: stubs/win32 (one shared library for the Windows DLLs), stubs/wmi
+# (System.Management, loaded by MONO_PATH) and stubs/camera (the camera and the package maker),
+# and writes stubs/mono.config, a copy of Mono's global config that maps the Windows DLL names
+# to the library.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 gcc -shared -fPIC -O2 -Wall -o "$here/win32/libvtwin32.so" "$here"/win32/*.c -lX11 -lpthread
@@ -14,4 +15,8 @@ lib="$here/win32/libvtwin32.so"
   done
   echo '</configuration>'
 } > "$here/mono.config"
+# WMI: signed with the public key of Mono's own System.Management, so that Mono takes it in its place
+sn -q -e /usr/lib/mono/4.5/System.Management.dll "$here/wmi/System.Management.pub"
+mcs -nologo -target:library -keyfile:"$here/wmi/System.Management.pub" -delaysign+ \
+    -out:"$here/wmi/System.Management.dll" "$here/wmi/System.Management.cs"
 dotnet build "$here/camera" -nologo -v q

@@ -1,6 +1,10 @@
+using System;
+using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Jp.Co.Sony.VersionupTool.CommonUtility;
 using Jp.Co.Sony.VersionupTool.GUI;
+using Jp.Co.Sony.VersionupTool.LogUtility;
 using VTCameraStub;
 using Xunit;
 
@@ -82,6 +86,36 @@ namespace Jp.Co.Sony.VersionupTool.Tests
                 host.click(false);
                 host.answerDialog((int)VTMainScenarioMessage.UpdateSuccessEndMessage, DialogResult.Yes);
                 host.waitExit();
+            }
+        }
+
+        [Fact]
+        public void customPortFindsTheCameraThroughWmiAndOpensItsComPort()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "vt-customport-test");
+            Directory.CreateDirectory(dir);
+            string old = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try
+            {
+                File.Delete("vtlog.log");
+                File.WriteAllText("vtlog.bin", "logenable&true\ncustomport&PID_02E2&VID_054C\n");
+                VTCommonEditor.initialize();
+                VTLogManager.initialize(VTCommonEditor.isLogEnabled);
+                using (ScenarioHost host = new ScenarioHost(ScenarioHost.package("0050")))
+                {
+                    host.plug(lens: "0045");
+                    acceptLicence(host);
+                    VTProgressEventArgs e = host.waitStep(VTMainScenarioMessage.RebootConnectedMachineryText, VTStepButtons.NoButtons);
+                    Assert.Equal("1.10 (0123) Lens:0045", e.options[1]);
+                }
+                Assert.Contains("PortName: COM", File.ReadAllText("vtlog.log"));
+            }
+            finally
+            {
+                VTLogManager.initialize(false);
+                typeof(VTCommonEditor).GetField("_common", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                Environment.CurrentDirectory = old;
             }
         }
 

@@ -5,6 +5,7 @@
 #include <errno.h>
 #include <netinet/in.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #include <sys/ioctl.h>
 #include <sys/socket.h>
@@ -18,7 +19,18 @@ static intptr_t next_event = EVENT_BASE;
 
 static int is_event(HANDLE h) { return (intptr_t)h >= EVENT_BASE; }
 
-/* path: "\\?\usb#vid_VID&pid_PID#ID#{guid}" */
+/* The port n when a device of the bus has it, else -1. */
+static int com_port(int n)
+{
+    char names[MAX_DEVICES][256], vid[8], pid[8];
+    int count = usb_list(names), port;
+    for (int i = 0; i < count; i++)
+        if (usb_read_device(names[i], &port, vid, pid) == 0 && port == n)
+            return port;
+    return -1;
+}
+
+/* path: "\\?\usb#vid_VID&pid_PID#ID#{guid}", or "COMn" (the WMI stand-in's name) for the device on port n */
 HANDLE CreateFile(const char *path, unsigned access, unsigned share, void *security,
                   unsigned disposition, unsigned flags, HANDLE template_file)
 {
@@ -26,13 +38,15 @@ HANDLE CreateFile(const char *path, unsigned access, unsigned share, void *secur
     const char *p = strchr(path, '#');
     p = p ? strchr(p + 1, '#') : NULL;
     const char *end = p ? strchr(p + 1, '#') : NULL;
-    int port;
-    if (!end || end - p - 1 >= (int)sizeof id) {
-        errno = 2;
-        return INVALID_HANDLE_VALUE;
+    int port = -1;
+    if (strncmp(path, "COM", 3) == 0)
+        port = com_port(atoi(path + 3));
+    else if (end && end - p - 1 < (int)sizeof id) {
+        memcpy(id, p + 1, end - p - 1);
+        if (usb_read_device(id, &port, vid, pid) != 0)
+            port = -1;
     }
-    memcpy(id, p + 1, end - p - 1);
-    if (usb_read_device(id, &port, vid, pid) != 0) {
+    if (port < 0) {
         errno = 2; /* ERROR_FILE_NOT_FOUND */
         return INVALID_HANDLE_VALUE;
     }
