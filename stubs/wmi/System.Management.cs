@@ -32,6 +32,10 @@ namespace System.Management
             foreach (string file in Directory.Exists(dir) ? Directory.GetFiles(dir) : new string[0])
             {
                 string id = Path.GetFileName(file);
+                if (id.StartsWith("."))
+                {
+                    continue;
+                }
                 string[] device; // PORT VID PID
                 try
                 {
@@ -41,7 +45,7 @@ namespace System.Management
                 {
                     continue; // unplugged meanwhile
                 }
-                if (id.StartsWith(".") || device.Length != 3)
+                if (device.Length != 3)
                 {
                     continue;
                 }
