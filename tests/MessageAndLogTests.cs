@@ -35,13 +35,8 @@ namespace Jp.Co.Sony.VersionupTool.Tests
         [Fact]
         public void vtlogBinTurnsTheLogOnAndOff()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "vt-log-test");
-            Directory.CreateDirectory(dir);
-            string old = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = dir;
-            try
+            ScenarioHost.inWorkingFolder("vt-log-test", () =>
             {
-                File.Delete("vtlog.log");
                 File.WriteAllText("vtlog.bin", "logenable&true\n");
                 VTCommonEditor.initialize();
                 VTLogManager.initialize(VTCommonEditor.isLogEnabled);
@@ -56,12 +51,7 @@ namespace Jp.Co.Sony.VersionupTool.Tests
                 VTLogManager.initialize(VTCommonEditor.isLogEnabled);
                 VTMessageManager.initialize(1033);
                 Assert.False(File.Exists("vtlog.log"));
-            }
-            finally
-            {
-                VTLogManager.initialize(false);
-                Environment.CurrentDirectory = old;
-            }
+            });
         }
     }
 }

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Jp.Co.Sony.VersionupTool.CommonUtility;
 using Jp.Co.Sony.VersionupTool.GUI;
+using Jp.Co.Sony.VersionupTool.LogUtility;
 using Jp.Co.Sony.VersionupTool.ScenarioControl;
 using VTCameraStub;
 using Xunit;
@@ -68,6 +70,30 @@ namespace Jp.Co.Sony.VersionupTool.Tests
         public static byte[] package(string lens = "0050")
         {
             return VTPackageMaker.makePackage("PMW-EX1", VTPackageMaker.makeLensBinary(lens), int.Parse(lens));
+        }
+
+        /// <summary>
+        /// Runs body in the working folder NAME under the temp folder, where vtlog.bin and vtlog.log
+        /// are read and written, with no vtlog.log at first; afterwards the log is off and
+        /// VTCommonEditor back to its defaults (a null _common makes the next call create a fresh one).
+        /// </summary>
+        public static void inWorkingFolder(string name, Action body)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), name);
+            Directory.CreateDirectory(dir);
+            string old = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try
+            {
+                File.Delete("vtlog.log");
+                body();
+            }
+            finally
+            {
+                VTLogManager.initialize(false);
+                typeof(VTCommonEditor).GetField("_common", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                Environment.CurrentDirectory = old;
+            }
         }
 
         public void applicationExitInvoke(VTExitEventArgs e)

@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using Jp.Co.Sony.VersionupTool.CommonUtility;
 using Jp.Co.Sony.VersionupTool.GUI;
@@ -92,13 +90,8 @@ namespace Jp.Co.Sony.VersionupTool.Tests
         [Fact]
         public void customPortFindsTheCameraThroughWmiAndOpensItsComPort()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "vt-customport-test");
-            Directory.CreateDirectory(dir);
-            string old = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = dir;
-            try
+            ScenarioHost.inWorkingFolder("vt-customport-test", () =>
             {
-                File.Delete("vtlog.log");
                 File.WriteAllText("vtlog.bin", "logenable&true\ncustomport&PID_02E2&VID_054C\n");
                 VTCommonEditor.initialize();
                 VTLogManager.initialize(VTCommonEditor.isLogEnabled);
@@ -110,13 +103,7 @@ namespace Jp.Co.Sony.VersionupTool.Tests
                     Assert.Equal("1.10 (0123) Lens:0045", e.options[1]);
                 }
                 Assert.Contains("PortName: COM", File.ReadAllText("vtlog.log"));
-            }
-            finally
-            {
-                VTLogManager.initialize(false);
-                typeof(VTCommonEditor).GetField("_common", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-                Environment.CurrentDirectory = old;
-            }
+            });
         }
 
         [Fact]
