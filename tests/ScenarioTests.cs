@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 using Jp.Co.Sony.VersionupTool.CommonUtility;
 using Jp.Co.Sony.VersionupTool.GUI;
@@ -18,6 +21,29 @@ namespace Jp.Co.Sony.VersionupTool.Tests
         {
             host.waitStep(VTMessageManager.licenseAgreement, VTStepButtons.OKCancel);
             host.click(true);
+        }
+
+        /// <summary>A lens binary whose Imepro block follows another block and holds another module before LensFirm.</summary>
+        private static byte[] lensBinaryAfterOtherBlockAndModule(string lens)
+        {
+            MemoryStream s = new MemoryStream();
+            Action<int[]> ints = values =>
+            {
+                foreach (int v in values)
+                {
+                    s.Write(new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v }, 0, 4);
+                }
+            };
+            s.Write(new byte[36], 0, 36);
+            ints(new[] { 2, 2, 0, 16, 0, 1, 0, 40, 0 });   // block count; table {id 2, size 16}, {Imepro, size 40}
+            s.Write(new byte[16], 0, 16);                   // block 2
+            ints(new[] { 0, 2, 2, 0, 0 });                  // Imepro: module count 2; module id 2
+            s.Write(Encoding.ASCII.GetBytes("9999"), 0, 4);
+            ints(new[] { 1, 0, 0 });                        // module LensFirm
+            s.Write(Encoding.ASCII.GetBytes(lens), 0, 4);
+            byte[] sum = MD5.Create().ComputeHash(s.ToArray());
+            s.Write(sum, 0, sum.Length);
+            return s.ToArray();
         }
 
         [Fact]
@@ -106,10 +132,15 @@ namespace Jp.Co.Sony.VersionupTool.Tests
             });
         }
 
-        [Fact]
-        public void cameraAtPackageLensNeedsNoUpdate()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void cameraAtPackageLensNeedsNoUpdate(bool imeproAfterOtherBlock)
         {
-            using (ScenarioHost host = new ScenarioHost(ScenarioHost.package("0050")))
+            byte[] package = imeproAfterOtherBlock
+                ? VTPackageMaker.makePackage("PMW-EX1", lensBinaryAfterOtherBlockAndModule("0050"), 50)
+                : ScenarioHost.package("0050");
+            using (ScenarioHost host = new ScenarioHost(package))
             {
                 host.plug(lens: "0050");
                 acceptLicence(host);

@@ -85,7 +85,7 @@ namespace Jp.Co.Sony.VersionupTool.PackageUtility
                             return VTPackageErrorType.EncryptoPackageNotRead;
                         }
                         int endIndex = Array.FindIndex(temp, delegate(byte b) { return b == 0x00; });
-                        _productId = Encoding.ASCII.GetString(temp, 0, endIndex);
+                        _productId = Encoding.ASCII.GetString(temp, 0, endIndex < 0 ? temp.Length : endIndex);
 
                         //固定部分 4バイト
                         _fs.Seek(4, SeekOrigin.Current);

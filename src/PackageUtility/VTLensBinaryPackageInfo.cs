@@ -58,12 +58,12 @@ namespace Jp.Co.Sony.VersionupTool.PackageUtility
                     break;
                 }
 
-                // ブロック情報格納部の指定
-                next += 8;
-
                 // ブロック容量の数値取得
-                int blockSize = bytesToInt(this.data, next, this._isLittleEndian);
+                int blockSize = bytesToInt(this.data, next + PACKAGE_SIZE_INDEX, this._isLittleEndian);
                 imeproIndex = imeproIndex + blockSize;
+
+                // 次のブロック情報格納部の指定
+                next += INFO_SIZE;
             }
 
             if (!isFindImepro)
@@ -91,10 +91,10 @@ namespace Jp.Co.Sony.VersionupTool.PackageUtility
                     // レンズfirmware version format
                     //　　Firmware version format：VVVV
                     //　　VVVV:4桁の数値:0000
-                    if (Char.IsNumber((char)this.data[opTionNext]) &&
-                        Char.IsNumber((char)this.data[opTionNext + 1]) &&
-                        Char.IsNumber((char)this.data[opTionNext + 2]) &&
-                        Char.IsNumber((char)this.data[opTionNext + 3]))
+                    if (Char.IsDigit((char)this.data[opTionNext]) &&
+                        Char.IsDigit((char)this.data[opTionNext + 1]) &&
+                        Char.IsDigit((char)this.data[opTionNext + 2]) &&
+                        Char.IsDigit((char)this.data[opTionNext + 3]))
                     {
                         string lensfirm = string.Format("{0}{1}{2}{3}", (char)this.data[opTionNext], (char)this.data[opTionNext + 1], (char)this.data[opTionNext + 2], (char)this.data[opTionNext + 3]);
                         this._lensVersion = Convert.ToInt32(lensfirm);
@@ -107,6 +107,9 @@ namespace Jp.Co.Sony.VersionupTool.PackageUtility
 
                     break;
                 }
+
+                // 次のモジュール情報格納部の指定
+                next += INFO_SIZE;
             }
 
             if (this._lensVersion == -1)
