@@ -1354,7 +1354,7 @@ namespace Jp.Co.Sony.VersionupTool.ScenarioControl
                         executeProgram(sendLensVersionCommand);
                     }
                     else if (result.Contains("SYSCON:>")
-                        || result.Contains("MENTE:>")
+                        || result.Contains(PROMPT_MANTE)
                         || result.Contains("DISPLAY:>")
                         || result.Contains("->")
                         || result.Contains("through result = NG"))
@@ -2063,7 +2063,7 @@ namespace Jp.Co.Sony.VersionupTool.ScenarioControl
                 {
                     _log.fatal("It fails in the acquisition of information on the version.", e);
                     errorEnd(VTGUIMessage.ApplicationExceptionMessage,
-                        VTGUIMessage.ApplicationExceptionMessage);
+                        VTGUIMessage.ApplicationExceptionTitle);
                     return;
                 }
 
@@ -2777,6 +2777,8 @@ namespace Jp.Co.Sony.VersionupTool.ScenarioControl
                             _asyncWait.WaitOne();
                             if ((result = readStream.Read(sendBuffer, 0, sendBuffer.Length)) > 0)
                             {
+                                // 最後の半端なブロックは前回の残りを送らず0で埋める
+                                Array.Clear(sendBuffer, result, sendBuffer.Length - result);
                                 //最初しかはいらないが、スレッド間でのアクセスを保護出来ないので、毎回止める・はじめる。
                                 timerStop(TimerType.CommTimer);
                                 timerStart(300 * 1000,
@@ -3142,6 +3144,7 @@ namespace Jp.Co.Sony.VersionupTool.ScenarioControl
                     return;
                 }
                 this._serial.close();
+                this._serial.receiveHandler -= receiveCallback;
                 GC.Collect();
                 timerStart(rebootCheckConnect, REGET_TIMEOUT, VTStepProgressType.ExecuteUpdate);
                 return;

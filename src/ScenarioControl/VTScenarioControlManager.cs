@@ -235,10 +235,10 @@ namespace Jp.Co.Sony.VersionupTool.ScenarioControl
             using (VTLogManager.getMethodLogger(_log))
             {
                 CallBackObjects cbObj = callback as CallBackObjects;
-                if (_tmCallback != null)
+                System.Threading.Timer tmCallback = Interlocked.Exchange(ref _tmCallback, null);
+                if (tmCallback != null)
                 {
-                    _tmCallback.Dispose();
-                    _tmCallback = null;
+                    tmCallback.Dispose();
                 }
                 cbObj.callback.Invoke(cbObj.state);
             }
@@ -274,17 +274,17 @@ namespace Jp.Co.Sony.VersionupTool.ScenarioControl
                 switch (type)
                 {
                     case TimerType.CommTimer:
-                        if (_tm != null)
+                        System.Threading.Timer tm = Interlocked.Exchange(ref _tm, null);
+                        if (tm != null)
                         {
-                            _tm.Dispose();
-                            _tm = null;
+                            tm.Dispose();
                         }
                         break;
                     case TimerType.CallBackTimer:
-                        if (_tmCallback != null)
+                        System.Threading.Timer tmCallback = Interlocked.Exchange(ref _tmCallback, null);
+                        if (tmCallback != null)
                         {
-                            _tmCallback.Dispose();
-                            _tmCallback = null;
+                            tmCallback.Dispose();
                         }
                         break;
                     default:
@@ -302,10 +302,10 @@ namespace Jp.Co.Sony.VersionupTool.ScenarioControl
             using (VTLogManager.getMethodLogger(_log))
             {
                 _log.debug("Timer timeout:" + status.ToString());
-                if (_tm != null)
+                System.Threading.Timer tm = Interlocked.Exchange(ref _tm, null);
+                if (tm != null)
                 {
-                    _tm.Dispose();
-                    _tm = null;
+                    tm.Dispose();
                 }
             }
         }
