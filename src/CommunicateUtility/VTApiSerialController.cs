@@ -79,6 +79,14 @@ namespace Jp.Co.Sony.VersionupTool.CommunicateUtility
         /// write time out watch
         /// </summary>
         private System.Threading.Timer _tm;
+        /// <summary>
+        /// 次の読み込み開始までの待ち
+        /// </summary>
+        private System.Threading.Timer _readTm;
+        /// <summary>
+        /// 読み込み開始の排他用
+        /// </summary>
+        private readonly object _readStartLock = new object();
         #endregion
 
         #region DLLの宣言
@@ -105,7 +113,7 @@ namespace Jp.Co.Sony.VersionupTool.CommunicateUtility
             [In] byte[] lpBuffer, uint nNumberOfBytesToWrite,
             out uint lpNumberOfBytesWritten, IntPtr lpOverlapped);
         [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
-        private static extern bool CancelIo(IntPtr hFile);
+        private static extern bool CancelIoEx(IntPtr hFile, IntPtr lpOverlapped);
         [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
         private static extern bool PurgeComm(IntPtr hFile, uint flags);
         [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
@@ -351,7 +359,8 @@ namespace Jp.Co.Sony.VersionupTool.CommunicateUtility
                 }
                 _isWriteTimeout = true;
                 receiveHandler(new VTReceiveEventArgs(ReceiveResult.writeTimeout, "Write Timeout"));
-                CancelIo(_handle);
+                // 書き込み待ちは別スレッドの I/O なので、スレッドを問わず取り消す
+                CancelIoEx(_handle, IntPtr.Zero);
             }
         }
 
@@ -417,10 +426,12 @@ namespace Jp.Co.Sony.VersionupTool.CommunicateUtility
         /// <param name="state"></param>
         private void readStart(object state) {
             using (VTLogManager.getMethodLogger(log)) {
-                if (!_isReadWorking) {
-                    _isReadWorking = true;
-                    // bug 3673  source dump code file read problem.
-                    new Thread(new ThreadStart(this.read)) { IsBackground = true, Name = "ReadThread" }.Start();
+                lock (_readStartLock) {
+                    if (!_isReadWorking) {
+                        _isReadWorking = true;
+                        // bug 3673  source dump code file read problem.
+                        new Thread(new ThreadStart(this.read)) { IsBackground = true, Name = "ReadThread" }.Start();
+                    }
                 }
             }
         }
@@ -468,9 +479,11 @@ namespace Jp.Co.Sony.VersionupTool.CommunicateUtility
                 }
                 _isReadWorking = false;
                 if (_isOpen) {
-                    //delay次Threadの起動待ち
-                    System.Threading.Timer tm = new Timer(new TimerCallback(readStart), null, 2000, -1);
-                    tm = null;
+                    //delay次Threadの起動待ち（発火前に回収されないようフィールドで保持し、前回分は破棄する）
+                    if (_readTm != null) {
+                        _readTm.Dispose();
+                    }
+                    _readTm = new Timer(new TimerCallback(readStart), null, 2000, -1);
                 }
             }
         }
@@ -754,7 +767,7 @@ namespace Jp.Co.Sony.VersionupTool.CommunicateUtility
                         if (Error != ERROR_IO_PENDING) {
                             log.fatal("GetOverlappedResult() Failed. System Returned Error Code:" + Error);
                             //Reset event in case this timeout was somehow not detached.
-                            ResetEvent(handle);
+                            ResetEvent(_overlapped.hEvent);
                             return false;
                         }
                     }

@@ -110,7 +110,7 @@ BOOL ClearCommError(HANDLE h, unsigned *errors, COMSTAT *stat)
 
 BOOL GetCommState(HANDLE h, void *dcb) { return 1; }
 BOOL SetCommState(HANDLE h, const void *dcb) { return 1; }
-BOOL CancelIo(HANDLE h) { return 1; }
+BOOL CancelIoEx(HANDLE h, void *overlapped) { return 1; }
 BOOL PurgeComm(HANDLE h, unsigned flags) { return 1; }
 BOOL TransmitCommChar(HANDLE h, char c) { return 1; }
 
