@@ -132,10 +132,10 @@ namespace Jp.Co.Sony.VersionupTool.CommonUtility
             {
                 str = str.ToLower();
                 int s = str.IndexOf(start);
-                if (0 < s)
+                if (0 <= s)
                 {
                     int e = str.IndexOf(end, s);
-                    if (0 < s && 0 < e && s < e)
+                    if (0 <= s && 0 < e && s < e)
                     {
                         return str.Substring(s, e - s);
                     }
