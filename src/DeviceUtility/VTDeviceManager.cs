@@ -128,7 +128,7 @@ namespace Jp.Co.Sony.VersionupTool.DeviceUtility
       }
     }
 
-    [DllImport( "user32.dll", CharSet=CharSet.Auto )]
+    [DllImport( "user32.dll", CharSet=CharSet.Auto, SetLastError=true )]
     static extern IntPtr RegisterDeviceNotification([Out] IntPtr hRecipient,
                                                     IntPtr NotificationFilter,
                                                     uint Flags);
@@ -165,6 +165,9 @@ namespace Jp.Co.Sony.VersionupTool.DeviceUtility
                                                      IntPtr Enumerator,
                                                      IntPtr hWndParent,
                                                      Digcf Flags );
+
+    [DllImport( "setupapi.dll" )]
+    private static extern bool SetupDiDestroyDeviceInfoList( IntPtr DeviceInfoSet );
 
     private enum Digcf
     {
@@ -376,6 +379,8 @@ namespace Jp.Co.Sony.VersionupTool.DeviceUtility
         log.debug("list add device name:" + devicePath);
         list.Add(devicePath);
       }
+      //デバイスのハンドルを解放
+      SetupDiDestroyDeviceInfoList(handle);
       log.debug("list count:" + list.Count.ToString());
 
       return list;
@@ -733,7 +738,7 @@ namespace Jp.Co.Sony.VersionupTool.DeviceUtility
         {
           log.fatal("installDeviceDriver execute exception.", e);
 
-          return InstallResult.CheckOtherError;
+          return InstallResult.InstallOtherError;
         }
       }
       return (ret == 0) ? InstallResult.DriverNotFound : InstallResult.DriverMoreExistence;

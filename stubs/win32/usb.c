@@ -55,12 +55,18 @@ typedef struct {
     intptr_t Reserved; /* index of the entry in the set */
 } DeviceInterfaceData;
 
-/* Snapshot of the bus folder; the tool never frees it, it is small. */
+/* Snapshot of the bus folder; SetupDiDestroyDeviceInfoList frees it. */
 HANDLE SetupDiGetClassDevs(const GUID *guid, void *enumerator, void *hwnd, int flags)
 {
     DeviceSet *set = calloc(1, sizeof *set);
     set->count = usb_list(set->id);
     return set;
+}
+
+BOOL SetupDiDestroyDeviceInfoList(HANDLE handle)
+{
+    free(handle);
+    return 1;
 }
 
 BOOL SetupDiEnumDeviceInterfaces(HANDLE handle, void *devinfo, const GUID *guid, int index,
