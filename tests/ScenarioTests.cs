@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 using Jp.Co.Sony.VersionupTool.CommonUtility;
@@ -31,7 +30,7 @@ namespace Jp.Co.Sony.VersionupTool.Tests
             {
                 foreach (int v in values)
                 {
-                    s.Write(new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v }, 0, 4);
+                    s.Write(VTPackageMaker.bigEndian(v), 0, 4);
                 }
             };
             s.Write(new byte[36], 0, 36);
@@ -41,9 +40,7 @@ namespace Jp.Co.Sony.VersionupTool.Tests
             s.Write(Encoding.ASCII.GetBytes("9999"), 0, 4);
             ints(new[] { 1, 0, 0 });                        // module LensFirm
             s.Write(Encoding.ASCII.GetBytes(lens), 0, 4);
-            byte[] sum = MD5.Create().ComputeHash(s.ToArray());
-            s.Write(sum, 0, sum.Length);
-            return s.ToArray();
+            return VTPackageMaker.withMd5(s);
         }
 
         [Fact]

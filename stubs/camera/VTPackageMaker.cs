@@ -21,7 +21,7 @@ namespace VTCameraStub
     {
         private const int PACKAGE_VERSION = 1;
 
-        private static byte[] bigEndian(int value)
+        public static byte[] bigEndian(int value)
         {
             byte[] b = BitConverter.GetBytes(value);
             Array.Reverse(b);
@@ -33,7 +33,7 @@ namespace VTCameraStub
             return (data[index] << 24) | (data[index + 1] << 16) | (data[index + 2] << 8) | data[index + 3];
         }
 
-        private static byte[] withMd5(MemoryStream s)
+        public static byte[] withMd5(MemoryStream s)
         {
             byte[] sum = MD5.Create().ComputeHash(s.ToArray());
             s.Write(sum, 0, sum.Length);
