@@ -354,6 +354,7 @@ namespace Jp.Co.Sony.VersionupTool.ScenarioControl
                 _binary = null;
                 _device = null;
                 _usbPlural = false;
+                _stop = false;
                 _isReboot = false;
                 _updateFlg = false;
                 _update_receive = false;
@@ -2787,6 +2788,7 @@ namespace Jp.Co.Sony.VersionupTool.ScenarioControl
                                 if (!this._serial.binarySend(sendBuffer))
                                 {
                                     _log.fatal("It failed in the transmission of the binary data.");
+                                    _isEndLoop = true;
                                     errorEnd(VTMainScenarioMessage.UpdateSendFaultMessage,
                                         VTMainScenarioMessage.UpdateSendFaultTitle);
                                     return;
@@ -2827,12 +2829,14 @@ namespace Jp.Co.Sony.VersionupTool.ScenarioControl
                 {
                     _log.fatal("The time-out error occurred when the binary data was transmitted.");
                     _log.fatal("TimeOut-Description", e); 
+                    _isEndLoop = true;
                     errorEnd(VTMainScenarioMessage.BinarySendTimeoutMessage,
                         VTMainScenarioMessage.BinarySendTimeoutTitle);
                 }
                 catch (Exception e)
                 {
                     _log.fatal("The error occurred when the binary data was transmitted.", e);
+                    _isEndLoop = true;
                     errorEnd(VTGUIMessage.ApplicationExceptionMessage,
                         VTGUIMessage.ApplicationExceptionTitle);
                 }
